@@ -1,7 +1,7 @@
 """Stand-in for GitHub's releases (api.github.com, github.com, objects.githubusercontent.com), which
 can't be reached here. It is an HTTP proxy on 127.0.0.1: the updater reaches it through http_proxy,
-and each CONNECT tunnel is served over TLS with a certificate from a throwaway CA that only Mono
-processes run with the HOME it prints trust. The latest release is TAG, with one asset for each
+and each CONNECT tunnel is served over TLS with a certificate from a throwaway CA. Only Mono
+processes run with the HOME that it prints trust that CA. The latest release is TAG, with one asset for each
 file in DIR.
 Usage: python3 stubs/github.py PORT TAG DIR"""
 import hashlib, http.server, json, os, shutil, ssl, subprocess, sys, tempfile, urllib.parse
