@@ -172,9 +172,15 @@ internal class Updater {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         string stage = Path.Combine(root, ".update-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(stage);
-        using (MemoryStream data = new MemoryStream()) {
-            Fetch("https://github.com/" + Project + "/releases/download/" + release.tag_name + "/" + Package, data, asset.size);
-            Extract(data, asset, stage);
+        try {
+            using (MemoryStream data = new MemoryStream()) {
+                Fetch("https://github.com/" + Project + "/releases/download/" + release.tag_name + "/" + Package, data, asset.size);
+                Extract(data, asset, stage);
+            }
+        } catch {
+            // A failed download or verification leaves only partial files, so the stage folder goes too.
+            try { Directory.Delete(stage, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            throw;
         }
         Apply(root, stage);
         // Backups are deleted only after Apply succeeds. Failures are ignored and leave those
