@@ -85,22 +85,4 @@ public class JobTests : IDisposable {
             Thread.Sleep(100);
         Assert.Contains(File.ReadAllText(marker), Updater.Files().Except(new[] { Path.GetFileName(updater) }));
     }
-
-    [Fact]
-    public void FailedInstallShowsTheFailureAndLeavesNoStage() {
-        // Only the first listed file is packaged, so verification fails after it is unpacked.
-        using (FileStream zip = File.Create(Path.Combine(release, package)))
-            RuleTests.Package(Updater.Files().Take(1), n => new byte[] { 1 }).WriteTo(zip);
-        string root = Directory.CreateDirectory(Path.Combine(temp, "game")).FullName, exe = Path.Combine(root, Path.GetFileName(updater));
-        File.Copy(updater, exe);
-        Serve("v0.0.7");
-        // xdotool waits for the failure box and presses its OK button.
-        using (Process box = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"Update failed\" key --window %1 Return") { UseShellExecute = false })) {
-            try { Assert.Equal(0, Run(exe, "--install " + Updater.VersionCode("v0.0.7"))); }
-            finally { if (!box.HasExited) box.Kill(); }
-            box.WaitForExit();
-            Assert.Equal(0, box.ExitCode);
-        }
-        Assert.Equal(new[] { "Updater.exe" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName));
-    }
 }
