@@ -104,15 +104,15 @@ internal class Updater {
         using (ZipArchive zip = new ZipArchive(data, ZipArchiveMode.Read, true)) {
             // This is a combined budget for all entries. For example, two 200 MiB entries leave
             // 112 MiB for the rest.
-            long total = 512L * 1024 * 1024;
+            long remaining = 512L * 1024 * 1024;
             foreach (ZipArchiveEntry entry in zip.Entries) {
                 if (entry.FullName == "disc_extracted/" && entry.Length == 0)
                     continue;
                 // Remove makes a repeated entry fail on its second occurrence. Every entry must be
                 // listed, non-empty, and fit the remaining budget.
-                if (!expected.Remove(entry.FullName) || entry.Length < 1 || entry.Length > total)
+                if (!expected.Remove(entry.FullName) || entry.Length < 1 || entry.Length > remaining)
                     throw new InvalidDataException("Unexpected ZIP contents.");
-                total -= entry.Length;
+                remaining -= entry.Length;
                 // CreateNew throws if the file already exists in the stage folder.
                 using (Stream input = entry.Open(), output = File.Open(Path.Combine(stage, entry.FullName), FileMode.CreateNew)) {
                     byte[] b = new byte[65536];
